@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using APIUpdater.Framework.Configuration;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Unity.Cecil.Visitor;
+
+namespace AssemblyUpdater.Steps
+{
+    public class MethodRetargeter : MemberReferenceReplacer
+    {
+        public MethodRetargeter() { }
+
+        protected override IEnumerable<MemberReferenceReplacementConfig> ConfiguredUpdates { get { return updateContext.Configuration.MethodRetargets; } }
+
+        protected override void ApplyReplacement(MethodReference methodReference, MemberReferenceReplacementConfig configuredReplacement, Context context, MethodReference replacement, Instruction inst)
+        {
+            PostProcessors.Add(() =>
+            {
+                var m = MethodBodyFrom(context);
+                var replacementDef = replacement.Resolve();
+
+                // only instance calls retargeted to instance methods are rewritten: the call target and arguments are reordered on the stack
+                if (methodReference.HasThis && !replacementDef.IsStatic)
+                {
+                    var il = m.GetILProcessor();
+                    var arguments = PopArgumentsFromStack(methodReference, inst, il);
+                    var newTarget = PopCallTargetReferenceFromStack(methodReference, inst, il);
+
+                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, arguments[1]));
+                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, newTarget));
+                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, arguments[0]));
+
+                    inst.Operand = updateContext.Assembly.MainModule.ImportReference(replacement);
+                }
+            });
+        }
+
+        static VariableDefinition PopCallTargetReferenceFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
+        {
+            return PopFromStackStoringInLocalVar(methodReference.DeclaringType, inst, il, "newTarget");
+        }
+
+        static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
+        {
+            var arguments = new List<VariableDefinition>();
+            foreach (var p in methodReference.Parameters.Reverse())
+            {
+                var argVar = PopFromStackStoringInLocalVar(p.ParameterType, inst, il);
+                arguments.Add(argVar);
+            }
+            return arguments;
+        }
+
+        static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
+        {
+            var varDef = new VariableDefinition(varName ?? string.Empty, variableType);
+            il.Body.Variables.Add(varDef);
+            il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, varDef));
+            return varDef;
+        }
+    }
+}
