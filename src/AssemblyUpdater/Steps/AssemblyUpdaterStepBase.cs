@@ -17,7 +17,7 @@ namespace AssemblyUpdater.Steps
 			updateContext.Assembly.Accept(this);
 		}
 
-		protected void ApplyUpdateIfNotInVerifyMode(Action action, bool requiresAnotherPass)
+		protected void ApplyUpdateIfNotInVerifyMode(Action action, bool requiresAnotherPass = false)
 		{
 			updateContext.RequireUpdate = true;
 			if (updateContext.Mode == UpdaterMode.Apply)

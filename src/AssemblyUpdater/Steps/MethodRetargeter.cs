@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using APIUpdater.Framework.Configuration;
+using APIUpdater.Framework.Util;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Unity.Cecil.Visitor;

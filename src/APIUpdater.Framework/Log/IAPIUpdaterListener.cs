@@ -1,0 +1,7 @@
+namespace APIUpdater.Framework.Log
+{
+	public interface IAPIUpdaterListener
+	{
+		void Log(LogLevel level, string message, params object[] args);
+	}
+}

@@ -1,0 +1,10 @@
+namespace APIUpdater.Framework.Log
+{
+	public enum LogLevel
+	{
+		Verbose,
+		Info,
+		Warn,
+		Error
+	}
+}

@@ -1,0 +1,9 @@
+namespace APIUpdater.Framework.Log
+{
+	public class NullUpdaterListener : IAPIUpdaterListener
+	{
+		public void Log(LogLevel level, string message, params object[] args)
+		{
+		}
+	}
+}
