@@ -21,12 +21,24 @@ namespace AssemblyUpdater.Tests
 		public static readonly string Engine = Path.Combine(AppContext.BaseDirectory, "UnityEngine.dll");
 		public static readonly string SearchPaths = AppContext.BaseDirectory + "," + Net472;
 
-		public static string Compile(string source, string name = null, params string[] references)
+		static string runFolder;
+
+		static Fixture()
+		{
+			AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+			{
+				var path = Path.Combine(runFolder, new AssemblyName(args.Name).Name + ".dll");
+				return File.Exists(path) ? Assembly.LoadFile(path) : null;
+			};
+		}
+
+		// Compiles against net472 and the stand-in engine, or against the given references instead of the engine.
+		public static string Compile(string source, string name = null, string[] references = null)
 		{
 			var folder = Directory.CreateTempSubdirectory("updater").FullName;
 			name = name ?? "Script" + Guid.NewGuid().ToString("N");
 			var compilation = CSharpCompilation.Create(name, new[] { CSharpSyntaxTree.ParseText(source) },
-				new[] { "mscorlib.dll", "System.dll", "System.Core.dll" }.Select(f => Path.Combine(Net472, f)).Append(Engine).Concat(references)
+				new[] { "mscorlib.dll", "System.dll", "System.Core.dll" }.Select(f => Path.Combine(Net472, f)).Concat(references ?? new[] { Engine })
 					.Select(path => MetadataReference.CreateFromFile(path)),
 				new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
 			var path = Path.Combine(folder, name + ".dll");
@@ -47,6 +59,7 @@ namespace AssemblyUpdater.Tests
 		// Runs the updated code: it loads only if its IL and references are valid.
 		public static object Run(string path, string type = "Script", string method = "Run")
 		{
+			runFolder = Path.GetDirectoryName(path);
 			return Assembly.LoadFile(path).GetType(type).GetMethod(method).Invoke(null, null);
 		}
 

@@ -22,10 +22,8 @@ namespace APIUpdater.Framework.Util
 			if (!File.Exists(pdbPath))
 				return null;
 
-			var header = new byte[19];
-			using (var pdb = File.OpenRead(pdbPath))
-				pdb.Read(header, 0, header.Length);
-			return Encoding.ASCII.GetString(header) == "Microsoft C/C++ MSF" ? new PdbReaderProvider() : null;
+			using (var pdb = new BinaryReader(File.OpenRead(pdbPath)))
+				return Encoding.ASCII.GetString(pdb.ReadBytes(19)) == "Microsoft C/C++ MSF" ? new PdbReaderProvider() : null;
 		}
 
 		// Cecil 0.9.6 names ModuleDefinition.ImportReference "Import".

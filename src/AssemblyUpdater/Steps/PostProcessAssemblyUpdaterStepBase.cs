@@ -14,6 +14,7 @@ namespace AssemblyUpdater.Steps
         {
             foreach(var action in PostProcessors)
                 action();
+            postProcessors.Clear();
         }
 
         protected IList<Action> PostProcessors { get { return postProcessors; } }
