@@ -14,7 +14,7 @@ namespace AssemblyUpdater.Tests
 public static class Script {
 	public static string Run() {
 		var body = new GameObject(""g"").AddComponent<Rigidbody>();
-		body.weight = 2; body.drag = 0.5f; body.ApplyForce(4);
+		body.weight = 2; body.drag = 3; body.ApplyForce(4);
 		return body.weight + "" "" + body.velocity + "" "" + body.drag;
 	}
 }";
@@ -41,7 +41,7 @@ public static class Script {
 			var path = Compile(OldApi);
 			Assert.Equal(0, Updater("-a", path, "-s", SearchPaths, "-v", "2026.1", Engine));
 
-			Assert.Equal("2 2 0.5", Run(path));
+			Assert.Equal("2 2 3", Run(path));
 			Assert.DoesNotContain("weight", IL(path));
 			Assert.Equal("2026.1", AssemblyDefinition.ReadAssembly(path).CustomAttributes.Single(a => a.AttributeType.Name == "UnityAPICompatibilityVersionAttribute").ConstructorArguments[0].Value);
 
@@ -92,7 +92,7 @@ public static class Script {
 			var path = Compile(OldApi);
 
 			Assert.Equal(0, Updater("-a", path, "-s", "\"" + AppContext.BaseDirectory + "\",+" + Path.GetDirectoryName(Net472), "-v", "1", Engine));
-			Assert.Equal("2 2 0.5", Run(path));
+			Assert.Equal("2 2 3", Run(path));
 		}
 
 		[Fact]
