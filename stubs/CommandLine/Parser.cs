@@ -69,14 +69,15 @@ namespace CommandLine
 		public bool ParseArguments(string[] args, object options)
 		{
 			var properties = options.GetType().GetProperties();
-			var optionProperties = properties.Where(p => p.IsDefined(typeof(OptionAttribute))).ToList();
-			var errors = new List<string>();
+			var optionProperties = properties.Where(p => p.IsDefined(typeof(OptionAttribute))).ToDictionary(p => p, p => p.GetCustomAttribute<OptionAttribute>());
+			var state = new ParserState();
+			var errors = state.Errors;
 			var values = new List<string>();
 			var seen = new HashSet<PropertyInfo>();
 			var help = false;
 
-			foreach (var property in optionProperties.Where(p => p.GetCustomAttribute<OptionAttribute>().DefaultValue != null))
-				property.SetValue(options, Convert.ChangeType(property.GetCustomAttribute<OptionAttribute>().DefaultValue, property.PropertyType));
+			foreach (var option in optionProperties.Where(o => o.Value.DefaultValue != null))
+				option.Key.SetValue(options, Convert.ChangeType(option.Value.DefaultValue, option.Key.PropertyType));
 
 			for (var i = 0; i < args.Length; i++)
 			{
@@ -97,10 +98,10 @@ namespace CommandLine
 						value = name.Substring(equals + 1);
 						name = name.Substring(0, equals);
 					}
-					property = optionProperties.FirstOrDefault(p => p.GetCustomAttribute<OptionAttribute>().LongName == name);
+					property = optionProperties.FirstOrDefault(o => o.Value.LongName == name).Key;
 				}
 				else if (arg.Length == 2 && arg[0] == '-')
-					property = optionProperties.FirstOrDefault(p => p.GetCustomAttribute<OptionAttribute>().ShortName == arg[1]);
+					property = optionProperties.FirstOrDefault(o => o.Value.ShortName == arg[1]).Key;
 				else
 				{
 					values.Add(arg);
@@ -133,8 +134,8 @@ namespace CommandLine
 				}
 			}
 
-			foreach (var property in optionProperties.Where(p => !help && p.GetCustomAttribute<OptionAttribute>().Required && !seen.Contains(p)))
-				errors.Add(string.Format("Required option -{0}/--{1} is missing", property.GetCustomAttribute<OptionAttribute>().ShortName, property.GetCustomAttribute<OptionAttribute>().LongName));
+			foreach (var option in optionProperties.Where(o => !help && o.Value.Required && !seen.Contains(o.Key)).Select(o => o.Value))
+				errors.Add(string.Format("Required option -{0}/--{1} is missing", option.ShortName, option.LongName));
 
 			var valueList = properties.FirstOrDefault(p => p.IsDefined(typeof(ValueListAttribute)));
 			if (valueList != null)
@@ -144,9 +145,6 @@ namespace CommandLine
 				valueList.SetValue(options, list);
 			}
 
-			var state = new ParserState();
-			foreach (var error in errors)
-				state.Errors.Add(error);
 			properties.FirstOrDefault(p => p.IsDefined(typeof(ParserStateAttribute)))?.SetValue(options, state);
 
 			if (!help && errors.Count == 0)

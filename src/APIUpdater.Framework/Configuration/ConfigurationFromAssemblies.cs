@@ -27,14 +27,11 @@ namespace APIUpdater.Framework.Configuration
 				if (oldNamespace != null)
 					moves.Add(new MoveToNamespaceConfig(oldNamespace + "." + type.Name, type.Namespace));
 
-				var specs = type.Methods.Select(m => new { Member = (ICustomAttributeProvider)m, Spec = m.AsReferenceSpec() })
-					.Concat(type.Properties.Select(p => new { Member = (ICustomAttributeProvider)p, Spec = p.AsReferenceSpec() }))
-					.Concat(type.Fields.Select(f => new { Member = (ICustomAttributeProvider)f, Spec = f.AsReferenceSpec() }));
-				foreach (var member in specs)
+				foreach (var member in type.Methods.Cast<IMemberDefinition>().Concat(type.Properties).Concat(type.Fields))
 				{
-					var target = UpgradableTarget(member.Member);
+					var target = UpgradableTarget(member);
 					if (target != null)
-						members.Add(new MemberReferenceReplacementConfig(member.Spec.ToString(), target));
+						members.Add(new MemberReferenceReplacementConfig(SpecOf(member).ToString(), target));
 				}
 			}
 
@@ -52,6 +49,13 @@ namespace APIUpdater.Framework.Configuration
 				MethodSignatureChanges = baseProvider.MethodSignatureChanges,
 				ImplicitlyConvertibleMemberTypesToChange = baseProvider.ImplicitlyConvertibleMemberTypesToChange
 			};
+		}
+
+		static MemberReferenceSpec SpecOf(IMemberDefinition member)
+		{
+			var method = member as MethodDefinition;
+			var property = member as PropertyDefinition;
+			return method != null ? method.AsReferenceSpec() : property != null ? property.AsReferenceSpec() : ((FieldDefinition)member).AsReferenceSpec();
 		}
 
 		static string UpgradableTarget(ICustomAttributeProvider member)
