@@ -36,6 +36,7 @@ namespace AssemblyUpdater.Tests
 			Assert.True(ParseMember("[*] *.*").Matches(call));
 			Assert.True(ParseMember("Ns.Foo.Bar").Matches(call));
 			Assert.False(ParseMember("Ns.Foo.Bar(System.Int32)").Matches(call));
+			Assert.False(ParseMember("Ns.Foo.Bar(System.Int32[], System.String)").Matches(call));
 			Assert.False(ParseMember("System.Int32 Ns.Foo.Bar").Matches(call));
 			Assert.False(ParseMember("[Other] Ns.Foo.Bar").Matches(call));
 			Assert.False(ParseMember("Ns.Foo.Baz").Matches(call));

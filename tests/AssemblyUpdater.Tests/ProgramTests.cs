@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection.PortableExecutable;
 using AssemblyUpdater.Core;
 using Mono.Cecil;
 using Xunit;
@@ -51,6 +52,26 @@ public static class Script {
 		}
 
 		[Fact]
+		public void Update_WithoutSearchPathsFindsTheEngineBesideTheAssemblyAndWritesTheOutputPath()
+		{
+			var path = Compile(OldApi);
+			var folder = Path.GetDirectoryName(path);
+			File.Copy(Engine, Path.Combine(folder, "UnityEngine.dll"));
+			File.Copy(Path.Combine(Net472, "mscorlib.dll"), Path.Combine(folder, "mscorlib.dll"));
+			var before = File.ReadAllBytes(path);
+			var output = Path.Combine(folder, "out", "Updated.dll");
+			Directory.CreateDirectory(Path.GetDirectoryName(output));
+			File.Copy(Engine, output); // an older, larger file stands at the output path
+
+			Assert.Equal(0, Updater("-a", path, "-o", output, "-v", "1", Engine));
+
+			Assert.Equal(before, File.ReadAllBytes(path));
+			Assert.Equal("2 2 3", Run(output));
+			using (var image = new PEReader(File.OpenRead(output)))
+				Assert.Equal(image.PEHeaders.SectionHeaders.Max(section => section.PointerToRawData + section.SizeOfRawData), new FileInfo(output).Length);
+		}
+
+		[Fact]
 		public void CheckOnly_TellsWhetherAnUpdateIsNeededWithoutWriting()
 		{
 			var path = Compile(OldApi);
@@ -71,6 +92,10 @@ public static class Script {
 
 			Assert.Equal(130, Updater("-a", path, "-s", SearchPaths + "," + Path.GetDirectoryName(api), "-v", "1", api));
 			Assert.Equal(before, File.ReadAllBytes(path));
+
+			var fieldApi = Compile("public class Holder { [System.Obsolete(\"(UnityUpgradable) -> Missing.g\")] public int f; }", "Api", new string[0]);
+			path = Compile("public static class Script { public static object Run() { return new Holder().f; } }", null, new[] { fieldApi });
+			Assert.Equal(130, Updater("-a", path, "-s", SearchPaths + "," + Path.GetDirectoryName(fieldApi), "-v", "1", fieldApi));
 		}
 
 		[Fact]

@@ -22,15 +22,19 @@ public class Api {
 	public int newField;
 	public static int Moved() { return -1; }
 	public int Instance() { return -1; }
+	public int Twice(int x) { return -1; }
 	public T Make<T>() where T : new() { return default(T); }
 	public T Create<T>() where T : new() { return new T(); }
 	public long Big() { return -1; }
 	public int Small() { return 7; }
 	public void Log(string m, int n) { calls++; }
+	public static void Note(string m) { calls++; }
+	public string Pair<T, U>(U u) { return ""old""; }
+	public string Couple<T, U>(U u) { return ""new "" + u; }
 	public string M(int a, string b, int c) { return ""old""; }
 	public string M(int a, int c) { return ""new "" + a + c; }
 }
-public static class Other { public static int Moved() { return 2; } public static int Static() { return 4; } }
+public static class Other { public static int Moved() { return 2; } public static int Static() { return 4; } public static int Twice(int x) { return 2 * x; } }
 ";
 
 		[Fact]
@@ -50,7 +54,7 @@ public static class Script { public static object Run() { return typeof(Holder<>
 		{
 			var path = Compile(Api + @"public static class Script { public static string Run() {
 	var a = new Api(); a.oldProp = 3; a.oldField = 6;
-	return a.Old() + "","" + a.oldProp + "","" + a.oldField + "","" + Api.Moved() + "","" + a.Instance() + "","" + a.Make<Thing>().v + "","" + a.Big();
+	return a.Old() + "","" + a.oldProp + "","" + a.oldField + "","" + Api.Moved() + "","" + a.Instance() + a.Twice(4) + "","" + a.Make<Thing>().v + "","" + a.Big() + "","" + a.Pair<int, string>(""x"");
 } }");
 
 			Update(path, new ConfigurationProvider { MemberReferencesToReplace = new[] {
@@ -59,22 +63,27 @@ public static class Script { public static object Run() { return typeof(Holder<>
 				new MemberReferenceReplacementConfig("Api.oldField", "newField"),
 				new MemberReferenceReplacementConfig("Api.Moved()", "Other.Moved"),
 				new MemberReferenceReplacementConfig("Api.Instance()", "Other.Static"),
+				new MemberReferenceReplacementConfig("Api.Twice(System.Int32)", "Other.Twice"),
 				new MemberReferenceReplacementConfig("Api.Make<T>()", "Create<T>"),
-				new MemberReferenceReplacementConfig("Api.Big()", "[mscorlib] System.Int32 Small") } });
+				new MemberReferenceReplacementConfig("Api.Big()", "[mscorlib] System.Int32 Small"),
+				new MemberReferenceReplacementConfig("Api.Pair<T,U>(U)", "Couple<T,U>(U)") } });
 
-			Assert.Equal("1,3,6,2,4,5,7", Run(path));
+			Assert.Equal("1,3,6,2,48,5,7,new x", Run(path));
 		}
 	
 		[Fact]
 		public void MethodRetargeter_MakesTheFirstArgumentTheCallTarget()
 		{
-			var path = Compile(@"public class X { public string N(A a, string y) { return a.name + y; } }
-public class A { public string name = ""a""; public string M(X x, string y) { return ""old""; } }
-public static class Script { public static string Run() { return new A().M(new X(), ""!""); } }");
+			var path = Compile(@"public class X { public string N(A a, string y) { return a.name + y; } public string N1(A a) { return a.name; } public string N3(A a, string y, string z) { return a.name + y + z; } }
+public class A { public string name = ""a""; public string M(X x, string y) { return ""old""; } public string M1(X x) { return ""old""; } public string M3(X x, string y, string z) { return ""old""; } }
+public static class Script { public static string Run() { return new A().M(new X(), ""!"") + new A().M1(new X()) + new A().M3(new X(), ""?"", ""."");  } }");
 
-			Update(path, new ConfigurationProvider { MethodRetargets = new[] { new MemberReferenceReplacementConfig("A.M(X, System.String)", "X.N(A, *)") } });
+			Update(path, new ConfigurationProvider { MethodRetargets = new[] {
+				new MemberReferenceReplacementConfig("A.M(X, System.String)", "X.N(A, *)"),
+				new MemberReferenceReplacementConfig("A.M1(X)", "X.N1(A)"),
+				new MemberReferenceReplacementConfig("A.M3(X, System.String, System.String)", "X.N3(A, *, *)") } });
 
-			Assert.Equal("a!", Run(path));
+			Assert.Equal("a!aa?.", Run(path));
 		}
 
 		[Fact]
@@ -92,15 +101,15 @@ public static class Script { public static object Run() { return new GameObject(
 		[Fact]
 		public void CamelCasePropertyName_FixesCallSitesAndPropertyDefinitions()
 		{
-			var oldLib = Compile("public class Vec { public int position { get; set; } }", "Lib", new string[0]);
-			var newLib = Compile("public class Vec { public int Position { get; set; } }", "Lib", new string[0]);
+			var oldLib = Compile("public class Vec { public int position { get; set; } public int size { get; set; } }", "Lib", new string[0]);
+			var newLib = Compile("public class Vec { public int Position { get; set; } public int Size { get; set; } }", "Lib", new string[0]);
 			var path = Compile(@"public class Mine { public int position { get; set; } }
-public static class Script { public static object Run() { var v = new Vec(); v.position = 3; return v.position; } }", null, new[] { oldLib });
+public static class Script { public static object Run() { var v = new Vec(); v.position = 3; v.size = 4; return v.position * v.size; } }", null, new[] { oldLib });
 			File.Copy(newLib, Path.Combine(Path.GetDirectoryName(path), "Lib.dll"));
 
-			Update(path, new ConfigurationProvider { PropertiesToFixCasing = new[] { new PropertyCasing("*.position") } });
+			Update(path, new ConfigurationProvider { PropertiesToFixCasing = new[] { new PropertyCasing("*.position"), new PropertyCasing("Vec.size") } });
 
-			Assert.Equal(3, Run(path));
+			Assert.Equal(12, Run(path));
 			Assert.Equal("Position", AssemblyDefinition.ReadAssembly(path).MainModule.GetType("Mine").Properties.Single().Name);
 		}
 
@@ -126,12 +135,13 @@ public static class Script { public static string Run() {
 		[Fact]
 		public void MemberReferenceRemover_DropsTheCallAndItsArguments()
 		{
-			var path = Compile(Api + @"public static class Script { public static int Run() { new Api().Log(""x"", 1); return Api.calls; } }");
+			var path = Compile(Api + @"public static class Script { public static int Run() { new Api().Log(""x"", 1); Api.Note(""y""); return Api.calls; } }");
 
-			Update(path, new ConfigurationProvider { MemberReferencesToRemove = new[] { new MemberReferenceRemovalConfig("Api.Log(System.String, System.Int32)") } });
+			Update(path, new ConfigurationProvider { MemberReferencesToRemove = new[] { new MemberReferenceRemovalConfig("Api.Log(System.String, System.Int32)"), new MemberReferenceRemovalConfig("Api.Note(System.String)") } });
 
 			Assert.Equal(0, Run(path));
 			Assert.DoesNotContain("Api::Log", IL(path));
+			Assert.DoesNotContain("Api::Note", IL(path));
 		}
 
 		[Fact]
@@ -186,6 +196,12 @@ public static class Script { public static string Run() {
 
 			Assert.Equal(2, listener.Log.Count(line => line == "Applying step AssemblyUpdater.Steps.MoveToNamespace"));
 			Assert.Equal(4, Run(path));
+
+			path = Compile(Api + @"public static class Script { public static int Run() { return new Api().Instance() + new Api().Old(); } }");
+			listener = new ReplayListener();
+			Update(path, new ConfigurationProvider { MemberReferencesToReplace = new[] { new MemberReferenceReplacementConfig("Api.Instance()", "Other.Static") { ForceUpdateRound = true }, new MemberReferenceReplacementConfig("Api.Old()", "New") } }, listener: listener);
+			Assert.Equal(2, listener.Log.Count(line => line == "Applying step AssemblyUpdater.Steps.MoveToNamespace"));
+			Assert.Equal(5, Run(path));
 		}
 }
 }

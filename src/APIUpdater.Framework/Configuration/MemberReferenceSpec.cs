@@ -58,7 +58,7 @@ namespace APIUpdater.Framework.Configuration
 
 			var parameters = ParameterTypes.Select(ReferenceParser.ParseType).ToArray();
 			var otherParameters = other.ParameterTypes.Select(ReferenceParser.ParseType).ToArray();
-			return parameters.Length == otherParameters.Length && parameters.Zip(otherParameters, (p, o) => p.Matches(o)).All(m => m);
+			return parameters.Length == otherParameters.Length && parameters.Zip(otherParameters, (p, o) => p.Matches(o) && (p.IsArray == o.IsArray || p.IsWildcard() || o.IsWildcard())).All(m => m);
 		}
 
 		public override string ToString()

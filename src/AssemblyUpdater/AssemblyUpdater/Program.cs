@@ -98,9 +98,10 @@ namespace AssemblyUpdater.Application
 			if (context.Cancel)
 				return CANCEL;
 
-			using (var outStream = File.Open(config.Assembly, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+			using (var outStream = File.Open(config.Output ?? config.Assembly, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
 			{
 				AddAPICompatibilityVersionAttribute(context, config.APIVersion);
+				outStream.SetLength(0);
 				context.Assembly.Write(outStream);
 				return OK;
 			}
@@ -168,7 +169,7 @@ namespace AssemblyUpdater.Application
 
 		static string UnityEngineAssemblyPathFrom(AssemblyUpdaterContext context)
 		{
-			return context.SearchPaths.Select(path => Path.Combine(path, "UnityEngine.dll")).First(File.Exists);
+			return context.SearchPaths.Concat(new[] { Path.GetDirectoryName(context.AssemblyPath) }).Select(path => Path.Combine(path, "UnityEngine.dll")).First(File.Exists);
 		}
 
 
@@ -214,7 +215,7 @@ namespace AssemblyUpdater.Application
 
 		static string[] SearchPathsFrom(CommandLineSpec config)
 		{
-			return config.AssemblySearchFolders.Split (new[]{ ',' }, StringSplitOptions.RemoveEmptyEntries).Select (p => p.Unquote()).ToArray ();
+			return (config.AssemblySearchFolders ?? string.Empty).Split (new[]{ ',' }, StringSplitOptions.RemoveEmptyEntries).Select (p => p.Unquote()).ToArray ();
 		}
 
 		static void LogStartupTime(ConsoleUpdateListener logger, long timeStamp)

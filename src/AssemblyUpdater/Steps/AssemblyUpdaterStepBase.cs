@@ -23,7 +23,7 @@ namespace AssemblyUpdater.Steps
 			if (updateContext.Mode == UpdaterMode.Apply)
 			{
 				action();
-				updateContext.RequiresAnotherPass = requiresAnotherPass;
+				updateContext.RequiresAnotherPass |= requiresAnotherPass;
 			}
 			else
 				updateContext.Cancel = true;

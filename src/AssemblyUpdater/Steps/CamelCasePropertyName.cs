@@ -15,7 +15,7 @@ namespace AssemblyUpdater.Steps
 			var inst = context.Data as Instruction;
 			if (inst == null) return;
 
-			var config = MatchingConfigurationFor(methodReference.DeclaringType);
+			var config = MatchingConfigurationFor(methodReference.DeclaringType, methodReference.ExtractPropertyName());
 			if (config == null) return;
 
 			var name = methodReference.ExtractPropertyName();
@@ -37,7 +37,7 @@ namespace AssemblyUpdater.Steps
 		{
 			base.Visit(propertyDefinition, context);
 
-			var config = MatchingConfigurationFor(propertyDefinition.DeclaringType);
+			var config = MatchingConfigurationFor(propertyDefinition.DeclaringType, propertyDefinition.Name);
 			if (config == null) return;
 
 			var propertyRef = config.Source;
@@ -51,10 +51,10 @@ namespace AssemblyUpdater.Steps
 			ApplyUpdateIfNotInVerifyMode(() => { propertyDefinition.Name = ToCamelCase(propertyRef.MemberName); }, config.ForceUpdateRound);
 		}
 
-		private PropertyCasing MatchingConfigurationFor(TypeReference declaringType)
+		private PropertyCasing MatchingConfigurationFor(TypeReference declaringType, string name)
 		{
 			var other = declaringType.AsReferenceSpec();
-			var config =  updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other)).SingleOrDefault();
+			var config =  updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other) && (c.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.Name) || c.Source.MemberName == name)).SingleOrDefault();
 			return config;
 		}
 

@@ -38,7 +38,7 @@ namespace AssemblyUpdater.Steps
                     var variableDefinition = new VariableDefinition(VarNameFor(methodReference.Name, inst.SequencePoint), methodReference.DeclaringType);
                     methodBody.Variables.Add(variableDefinition);
                     var ldLocInstruction = Instruction.Create(OpCodes.Stloc, variableDefinition);
-                    ilProcessor.Replace(inst, ldLocInstruction);
+                    ilProcessor.Replace(inst, methodReference.HasThis ? ldLocInstruction : Instruction.Create(OpCodes.Nop));
                 });
             }, memberReferenceRemoverConfig.ForceUpdateRound);
         }

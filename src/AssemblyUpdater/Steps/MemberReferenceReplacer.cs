@@ -62,6 +62,8 @@ namespace AssemblyUpdater.Steps
             {
                 var newFieldName = replacement.Target.MemberName;
                 var resolvedReplacement = ResolvedTargetType(replacement, fieldReference);
+                if (resolvedReplacement == null)
+                    return;
 
                 inst.Operand = new FieldReference(
                     newFieldName,
@@ -133,7 +135,16 @@ namespace AssemblyUpdater.Steps
                 var il = MethodBodyFrom(context).GetILProcessor();
                 if (methodReference.HasThis && resolved.IsStatic && !resolved.IsExtensionMethod())
                 {
+                    // The instance lies under the arguments: they wait in locals while it is popped.
+                    var arguments = inst.OpCode == OpCodes.Ldftn ? new VariableDefinition[0] : methodReference.Parameters.Select(p => new VariableDefinition(string.Empty, p.ParameterType)).ToArray();
+                    foreach (var argument in arguments.Reverse())
+                    {
+                        il.Body.Variables.Add(argument);
+                        il.InsertBefore(inst, Instruction.Create(OpCodes.Stloc, argument));
+                    }
                     il.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
+                    foreach (var argument in arguments)
+                        il.InsertBefore(inst, Instruction.Create(OpCodes.Ldloc, argument));
                     inst = ReplaceInstanceMemberWithStatic(inst, il, replacement);
                 }
                 else
@@ -387,7 +398,7 @@ namespace AssemblyUpdater.Steps
 
                         if (originalParamType.IsGenericParameter)
                         {
-                            reference.Parameters.Add(new ParameterDefinition(reference.GenericParameters[0]));
+                            reference.Parameters.Add(new ParameterDefinition(reference.GenericParameters[((GenericParameter)originalParamType).Position]));
                             continue;
                         }
                     }

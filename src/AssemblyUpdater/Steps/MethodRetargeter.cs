@@ -29,9 +29,10 @@ namespace AssemblyUpdater.Steps
                     var arguments = PopArgumentsFromStack(methodReference, inst, il);
                     var newTarget = PopCallTargetReferenceFromStack(methodReference, inst, il);
 
-                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, arguments[1]));
+                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, arguments.Last()));
                     il.InsertBefore(inst, il.Create(OpCodes.Ldloc, newTarget));
-                    il.InsertBefore(inst, il.Create(OpCodes.Ldloc, arguments[0]));
+                    foreach (var argument in arguments.Take(arguments.Count - 1).Reverse())
+                        il.InsertBefore(inst, il.Create(OpCodes.Ldloc, argument));
 
                     inst.Operand = updateContext.Assembly.MainModule.ImportReference(replacement);
                 }
