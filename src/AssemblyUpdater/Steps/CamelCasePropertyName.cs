@@ -15,11 +15,11 @@ namespace AssemblyUpdater.Steps
 			var inst = context.Data as Instruction;
 			if (inst == null) return;
 
-			var config = MatchingConfigurationFor(methodReference.DeclaringType, methodReference.ExtractPropertyName());
-			if (config == null) return;
-
 			var name = methodReference.ExtractPropertyName();
 			if (name == null) return;
+
+			var config = MatchingConfigurationFor(methodReference.DeclaringType, name);
+			if (config == null) return;
 
 			if (!(config.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.Name) ||
 			      name == config.Source.MemberName ||

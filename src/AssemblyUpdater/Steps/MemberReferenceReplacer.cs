@@ -136,14 +136,9 @@ namespace AssemblyUpdater.Steps
                 if (methodReference.HasThis && resolved.IsStatic && !resolved.IsExtensionMethod())
                 {
                     // The instance lies under the arguments: they wait in locals while it is popped.
-                    var arguments = inst.OpCode == OpCodes.Ldftn ? new VariableDefinition[0] : methodReference.Parameters.Select(p => new VariableDefinition(string.Empty, p.ParameterType)).ToArray();
-                    foreach (var argument in arguments.Reverse())
-                    {
-                        il.Body.Variables.Add(argument);
-                        il.InsertBefore(inst, Instruction.Create(OpCodes.Stloc, argument));
-                    }
+                    var arguments = inst.OpCode == OpCodes.Ldftn ? new List<VariableDefinition>() : PopArgumentsFromStack(methodReference, inst, il);
                     il.InsertBefore(inst, Instruction.Create(OpCodes.Pop));
-                    foreach (var argument in arguments)
+                    foreach (var argument in Enumerable.Reverse(arguments))
                         il.InsertBefore(inst, Instruction.Create(OpCodes.Ldloc, argument));
                     inst = ReplaceInstanceMemberWithStatic(inst, il, replacement);
                 }
@@ -155,6 +150,25 @@ namespace AssemblyUpdater.Steps
                 InjectNumericConversions(methodReference, configuredReplacement, MethodBodyFrom(context), inst);
             });
 
+        }
+
+        protected static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
+        {
+            var arguments = new List<VariableDefinition>();
+            foreach (var p in methodReference.Parameters.Reverse())
+            {
+                var argVar = PopFromStackStoringInLocalVar(p.ParameterType, inst, il);
+                arguments.Add(argVar);
+            }
+            return arguments;
+        }
+
+        protected static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
+        {
+            var varDef = new VariableDefinition(varName ?? string.Empty, variableType);
+            il.Body.Variables.Add(varDef);
+            il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, varDef));
+            return varDef;
         }
 
         private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference tbr)

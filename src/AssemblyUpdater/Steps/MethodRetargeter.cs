@@ -43,24 +43,5 @@ namespace AssemblyUpdater.Steps
         {
             return PopFromStackStoringInLocalVar(methodReference.DeclaringType, inst, il, "newTarget");
         }
-
-        static List<VariableDefinition> PopArgumentsFromStack(MethodReference methodReference, Instruction inst, ILProcessor il)
-        {
-            var arguments = new List<VariableDefinition>();
-            foreach (var p in methodReference.Parameters.Reverse())
-            {
-                var argVar = PopFromStackStoringInLocalVar(p.ParameterType, inst, il);
-                arguments.Add(argVar);
-            }
-            return arguments;
-        }
-
-        static VariableDefinition PopFromStackStoringInLocalVar(TypeReference variableType, Instruction insertionPoint, ILProcessor il, string varName = null)
-        {
-            var varDef = new VariableDefinition(varName ?? string.Empty, variableType);
-            il.Body.Variables.Add(varDef);
-            il.InsertBefore(insertionPoint, il.Create(OpCodes.Stloc, varDef));
-            return varDef;
-        }
     }
 }
