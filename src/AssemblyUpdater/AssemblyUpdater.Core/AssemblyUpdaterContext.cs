@@ -65,9 +65,9 @@ namespace AssemblyUpdater.Core
 			};
 		}
 
-		static AssemblyDefinition ReadAssembly(string assemblyPath, IAPIUpdaterListener listener, FileAccess mode, params string[] searchPaths)
+		static AssemblyDefinition ReadAssembly(string assemblyPath, IAPIUpdaterListener listener, FileAccess access, params string[] searchPaths)
 		{
-			using (var assemblyStream = File.Open(assemblyPath, FileMode.Open, mode))
+			using (var assemblyStream = File.Open(assemblyPath, FileMode.Open, access))
 			{
 				var assemblyResolver = new DefaultAssemblyResolver();
 				assemblyResolver.AddSearchDirectory(Path.GetDirectoryName(assemblyPath));

@@ -155,8 +155,8 @@ namespace AssemblyUpdater.Application
 
 		static void AddAPICompatibilityVersionAttribute(AssemblyUpdaterContext context, string apiVersion)
 		{
-			var systemPath = UnityEngineAssemblyPathFrom(context);
-			using (var unityEngineStream = File.Open(systemPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			var unityEnginePath = UnityEngineAssemblyPathFrom(context);
+			using (var unityEngineStream = File.Open(unityEnginePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				var unityEngine = AssemblyDefinition.ReadAssembly(unityEngineStream);
 				var unityAPIAttribute = unityEngine.MainModule.Types.Single (tr => tr.Name == "UnityAPICompatibilityVersionAttribute");
@@ -179,9 +179,9 @@ namespace AssemblyUpdater.Application
 			try
 			{
 				stopWatch.Start();
-				using (var assembly = File.Open(assemblyPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+				using (var assemblyStream = File.Open(assemblyPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
-					var assemblyDefinition = AssemblyDefinition.ReadAssembly(assembly);
+					var assemblyDefinition = AssemblyDefinition.ReadAssembly(assemblyStream);
 					var attribute = GetCompatibilityVersionFrom(assemblyDefinition, apiVersion);
 					return null != attribute;
 				}
@@ -220,10 +220,10 @@ namespace AssemblyUpdater.Application
 
 		static void LogStartupTime(ConsoleUpdateListener logger, long timeStamp)
 		{
-			var timeStampMs = DateTime.Now.Ticks - timeStamp;
-			if (timeStamp <= 0 || timeStampMs < 0)
+			var elapsedTicks = DateTime.Now.Ticks - timeStamp;
+			if (timeStamp <= 0 || elapsedTicks < 0)
 				return;
-			logger.Log(LogLevel.Info, "Time to start updater: {0} ms", (long)TimeSpan.FromTicks(timeStampMs).TotalMilliseconds);
+			logger.Log(LogLevel.Info, "Time to start updater: {0} ms", (long)TimeSpan.FromTicks(elapsedTicks).TotalMilliseconds);
 		}
 	}
 }

@@ -37,8 +37,8 @@ namespace AssemblyUpdater.Steps
 
                     var variableDefinition = new VariableDefinition(VarNameFor(methodReference.Name, inst.SequencePoint), methodReference.DeclaringType);
                     methodBody.Variables.Add(variableDefinition);
-                    var ldLocInstruction = Instruction.Create(OpCodes.Stloc, variableDefinition);
-                    ilProcessor.Replace(inst, methodReference.HasThis ? ldLocInstruction : Instruction.Create(OpCodes.Nop));
+                    var stLocInstruction = Instruction.Create(OpCodes.Stloc, variableDefinition);
+                    ilProcessor.Replace(inst, methodReference.HasThis ? stLocInstruction : Instruction.Create(OpCodes.Nop));
                 });
             }, memberReferenceRemoverConfig.ForceUpdateRound);
         }

@@ -171,19 +171,19 @@ namespace AssemblyUpdater.Steps
             return varDef;
         }
 
-        private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference tbr)
+        private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference typeReference)
         {
-            var assemblyReference = tbr.Scope as AssemblyNameReference;
+            var assemblyReference = typeReference.Scope as AssemblyNameReference;
             if (assemblyReference != null && assemblyReference.IsWindowsRuntime)
                 return null;
 
             try
             {
-                return tbr.Resolve();
+                return typeReference.Resolve();
             }
             catch (AssemblyResolutionException)
             {
-                updateContext.Listener.Log(LogLevel.Info, "Failed to resolve assembly {0} when resolving type {1}.", assemblyReference.FullName, tbr.FullName);
+                updateContext.Listener.Log(LogLevel.Info, "Failed to resolve assembly {0} when resolving type {1}.", assemblyReference.FullName, typeReference.FullName);
                 return null;
             }
         }
@@ -368,13 +368,13 @@ namespace AssemblyUpdater.Steps
             return ResolvePossibleMappedType(targetReturnType.IsWildcard() ? originalMethod.ReturnType : TypeReferenceFor(targetReturnType, resolvedTargetType), resolvedTargetType);
         }
 
-        private static TypeReference GenericReturnTypeFor(MethodReference tbr, MemberReferenceSpec target)
+        private static TypeReference GenericReturnTypeFor(MethodReference method, MemberReferenceSpec target)
         {
             if (target.ElementType.IsWildcard())
-                return tbr.ReturnType;
+                return method.ReturnType;
 
-            TypeReference parameter = tbr.GenericParameters[target.GenericArguments.IndexOf(target.ElementType.EntityName)];
-            return tbr.ReturnType.IsArray ? parameter.MakeArrayType() : parameter;
+            TypeReference parameter = method.GenericParameters[target.GenericArguments.IndexOf(target.ElementType.EntityName)];
+            return method.ReturnType.IsArray ? parameter.MakeArrayType() : parameter;
         }
 
         private static void AddGenericArgumentsTo(MethodReference reference, IEnumerable<string> genericArguments)
@@ -455,8 +455,8 @@ namespace AssemblyUpdater.Steps
                 ? resolutionScope.Scope
                 : resolutionScope.Module.AssemblyReferences.FirstOrDefault(ar => ar.Name == typeSpec.DefiningAssembly);
 
-            TypeReference paramTypeDef = ResolveTypeDefinition(typeSpec.AsTypeReference(updateContext.Assembly.MainModule, scope));
-            return typeSpec.IsArray ? paramTypeDef.MakeArrayType() : paramTypeDef;
+            TypeReference typeDefinition = ResolveTypeDefinition(typeSpec.AsTypeReference(updateContext.Assembly.MainModule, scope));
+            return typeSpec.IsArray ? typeDefinition.MakeArrayType() : typeDefinition;
         }
     }
 }

@@ -19,13 +19,13 @@ namespace AssemblyUpdater.Steps
         {
             PostProcessors.Add(() =>
             {
-                var m = MethodBodyFrom(context);
+                var body = MethodBodyFrom(context);
                 var replacementDef = replacement.Resolve();
 
                 // only instance calls retargeted to instance methods are rewritten: the call target and arguments are reordered on the stack
                 if (methodReference.HasThis && !replacementDef.IsStatic)
                 {
-                    var il = m.GetILProcessor();
+                    var il = body.GetILProcessor();
                     var arguments = PopArgumentsFromStack(methodReference, inst, il);
                     var newTarget = PopCallTargetReferenceFromStack(methodReference, inst, il);
 

@@ -42,15 +42,15 @@ namespace AssemblyUpdater.Steps
                     updatedMethodReference.Parameters.RemoveAt(argToRemove);
                 }
 
-                var marCaller = ((MethodDefinition)context.Parent.Data).Body;
-                var caller = marCaller.GetILProcessor();
+                var caller = ((MethodDefinition)context.Parent.Data).Body;
+                var ilProcessor = caller.GetILProcessor();
 
                 var arguments = new List<VariableDefinition>();
                 for (int i = methodReference.Parameters.Count - 1; i >= 0; --i)
                 {
                     var argVar = new VariableDefinition("p_" + ilCall.Offset + "_" + i, methodReference.Parameters[i].ParameterType);
-                    marCaller.Variables.Add(argVar);
-                    caller.InsertBefore(ilCall, caller.Create(OpCodes.Stloc, argVar));
+                    caller.Variables.Add(argVar);
+                    ilProcessor.InsertBefore(ilCall, ilProcessor.Create(OpCodes.Stloc, argVar));
                     if (!removalsFromEnd.Remove(i))
                     {
                         arguments.Add(argVar);
@@ -58,7 +58,7 @@ namespace AssemblyUpdater.Steps
                 }
                 foreach (var arg in arguments.AsEnumerable().Reverse())
                 {
-                    caller.InsertBefore(ilCall, caller.Create(OpCodes.Ldloc, arg));
+                    ilProcessor.InsertBefore(ilCall, ilProcessor.Create(OpCodes.Ldloc, arg));
                 }
 
                 var resolved = updatedMethodReference.Resolve();

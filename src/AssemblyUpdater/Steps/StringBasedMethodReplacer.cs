@@ -51,18 +51,18 @@ namespace AssemblyUpdater.Steps
                 var runtimeHelperClass = ScriptUpdatingConstants.RuntimeHelperClass;
                 var tempTypeShim = new TypeReference(runtimeHelperClass.Namespace, runtimeHelperClass.Name, updateContext.Assembly.MainModule, unityEngineAssembly);
                 var typeDef = updateContext.Assembly.MainModule.ImportReference(tempTypeShim).Resolve();
-                var newMethoRef = updateContext.Assembly.MainModule.ImportReference(typeDef.Methods.Single(m => (m.Name == methodReference.Name) && (m.Parameters[0].ParameterType.FullName == methodReference.DeclaringType.FullName)));
+                var newMethodRef = updateContext.Assembly.MainModule.ImportReference(typeDef.Methods.Single(m => (m.Name == methodReference.Name) && (m.Parameters[0].ParameterType.FullName == methodReference.DeclaringType.FullName)));
 
                 //Variables
-                var logStringVariable = new VariableDefinition(methodReference.DeclaringType);
-                body.Variables.Add(logStringVariable);
-                var assemblyPathVariable = new VariableDefinition(TypeSystem.String);
-                body.Variables.Add(assemblyPathVariable);
+                var instanceVariable = new VariableDefinition(methodReference.DeclaringType);
+                body.Variables.Add(instanceVariable);
+                var typeNameVariable = new VariableDefinition(TypeSystem.String);
+                body.Variables.Add(typeNameVariable);
 
                 var ilProcessor = body.GetILProcessor();
-                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Stloc, assemblyPathVariable));
-                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Stloc, logStringVariable));
-                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldloc, logStringVariable));
+                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Stloc, typeNameVariable));
+                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Stloc, instanceVariable));
+                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldloc, instanceVariable));
                 ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldstr, "Assembly: {0} Method: {1}"));
                 ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldc_I4_2)); //push array size
                 ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Newarr, TypeSystem.String)); //create array
@@ -75,8 +75,8 @@ namespace AssemblyUpdater.Steps
                 ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldstr, body.Method.FullName));
                 ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Stelem_Ref));
                 ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Call, StringFormatMethod()));
-                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldloc, assemblyPathVariable));
-                ilProcessor.Replace(inst, ilProcessor.Create(OpCodes.Call, newMethoRef));
+                ilProcessor.InsertBefore(inst, ilProcessor.Create(OpCodes.Ldloc, typeNameVariable));
+                ilProcessor.Replace(inst, ilProcessor.Create(OpCodes.Call, newMethodRef));
 
             });
         }
