@@ -162,8 +162,7 @@ namespace AssemblyUpdater.Core
 
 			var subPath = Regex.Replace(targetFrameworkValue, ",Version=|,Profile=Profile\\d+", "\\");
 
-			var assemblyReferenceFolder = Path.Combine(topDirectory, @"Reference Assemblies\Microsoft\Framework\" + subPath);
-			return assemblyReferenceFolder;
+			return Path.Combine(topDirectory, @"Reference Assemblies\Microsoft\Framework\" + subPath);
 		}
 
 

@@ -182,8 +182,7 @@ namespace AssemblyUpdater.Application
 				using (var assemblyStream = File.Open(assemblyPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
 					var assemblyDefinition = AssemblyDefinition.ReadAssembly(assemblyStream);
-					var attribute = GetCompatibilityVersionFrom(assemblyDefinition, apiVersion);
-					return null != attribute;
+					return null != GetCompatibilityVersionFrom(assemblyDefinition, apiVersion);
 				}
 			}
 			finally
@@ -197,8 +196,7 @@ namespace AssemblyUpdater.Application
 			if (!assembly.HasCustomAttributes)
 				return null;
 
-			var attribute = assembly.CustomAttributes.SingleOrDefault (ca =>  ca.AttributeType.FullName == "UnityEngine.UnityAPICompatibilityVersionAttribute" &&  ca.HasConstructorArguments && ca.ConstructorArguments[0].Type == assembly.MainModule.TypeSystem.String && (string)ca.ConstructorArguments[0].Value == apiVersion);
-			return attribute;
+			return assembly.CustomAttributes.SingleOrDefault (ca =>  ca.AttributeType.FullName == "UnityEngine.UnityAPICompatibilityVersionAttribute" &&  ca.HasConstructorArguments && ca.ConstructorArguments[0].Type == assembly.MainModule.TypeSystem.String && (string)ca.ConstructorArguments[0].Value == apiVersion);
 		}
 		static CommandLineSpec ParseCommandLine(string[] args)
 		{

@@ -22,7 +22,6 @@ namespace AssemblyUpdater.Steps
 			if (config == null) return;
 
 			if (!(config.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.Name) ||
-			      name == config.Source.MemberName ||
 			      name == config.Source.MemberName))
 				return;
 
@@ -54,8 +53,7 @@ namespace AssemblyUpdater.Steps
 		private PropertyCasing MatchingConfigurationFor(TypeReference declaringType, string name)
 		{
 			var other = declaringType.AsReferenceSpec();
-			var config =  updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other) && (c.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.Name) || c.Source.MemberName == name)).SingleOrDefault();
-			return config;
+			return updateContext.Configuration.PropertiesToFixCasing.Where(c => c.Source.DeclaringType.Matches(other) && (c.Source.IsWildcard(MemberReferenceSpec.ReferenceSubcomponent.Name) || c.Source.MemberName == name)).SingleOrDefault();
 		}
 
 		private static bool IsVirtual(MethodDefinition methodDefinition)

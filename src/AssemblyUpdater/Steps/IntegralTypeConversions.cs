@@ -10,9 +10,6 @@ namespace AssemblyUpdater.Steps
 	{
 		internal class Conversion
 		{
-			[System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-			private IEnumerable<OpCode> opCodes;
-
 			public Conversion(params OpCode[] opcodes)
 				=> OpCodes = opcodes;
 
@@ -26,7 +23,7 @@ namespace AssemblyUpdater.Steps
 				return new Conversion(opcodes);
 			}
 
-			public IEnumerable<OpCode> OpCodes { get => opCodes; private set => opCodes = value; }
+			public IEnumerable<OpCode> OpCodes { get; private set; }
 
 			public static Conversion NotRequired = new Conversion(new OpCode[] {});
 		}

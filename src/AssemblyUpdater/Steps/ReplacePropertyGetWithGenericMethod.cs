@@ -27,7 +27,7 @@ namespace AssemblyUpdater.Steps
                 var callerMethodReference = (MethodDefinition)context.Parent.Data;
                 updateContext.Listener.Log(LogLevel.Info, "Property access to '{0}' in '{1}' replaced with '{2}'.",
                     methodReference.FullName,
-                    callerMethodReference.FullName, ilcall.Operand as MethodReference);
+                    callerMethodReference.FullName, ilcall.Operand);
             }, config.ForceUpdateRound);
         }
 
